@@ -1,0 +1,8 @@
+namespace JalviBex.Common {
+
+	public interface ITraceable {
+
+		void Dump(Tracer tracer);
+	}
+
+}

@@ -1,0 +1,2 @@
+namespace JalviBex.AntiVirus.Exchange.Transport {
+}

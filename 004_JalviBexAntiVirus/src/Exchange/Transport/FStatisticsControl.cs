@@ -1,0 +1,7 @@
+using System.Xml.XPath;
+
+using JalviBex.AntiVirus.Utils;
+
+namespace JalviBex.AntiVirus.Exchange.Transport
+{
+}
