@@ -1,2 +1,4 @@
 using Xunit;
-public class SmokeTests { [Fact] public void Runs() { Assert.True(true); } }
+
+// The parts keep process-wide state (settings singletons, the registry, fixed ports): run test classes one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
