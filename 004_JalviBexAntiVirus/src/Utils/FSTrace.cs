@@ -92,7 +92,7 @@ namespace JalviBex.AntiVirus.Utils {
 			}
 
 			string moduleFolder = System.Reflection.Assembly.GetExecutingAssembly().Location;
-			moduleFolder = moduleFolder.Remove( moduleFolder.LastIndexOf('\\') + 1 );
+			moduleFolder = moduleFolder.Remove( moduleFolder.LastIndexOf(Path.DirectorySeparatorChar) + 1 );
 			string logfile;
 			if ( ! string.IsNullOrEmpty( szDebugLogFile ) )
 			{

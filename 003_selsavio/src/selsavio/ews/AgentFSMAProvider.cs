@@ -34,7 +34,7 @@ namespace selsavio.ews
             return fs;
         }
 
-        public void SendAlert(uint severity, ushort event_id, string[] param)
+        public void SendAlert(uint severity, ushort event_id, params string[] param)
         {
             try
             {

@@ -115,7 +115,7 @@ namespace selsavio.ews
                 //
                 // Look for ftrmagic.def file using Image path
                 //
-                sImagePath = sImagePath.Remove(sImagePath.LastIndexOf('\\') + 1);
+                sImagePath = sImagePath.Remove(sImagePath.LastIndexOf(System.IO.Path.DirectorySeparatorChar) + 1);
                 currentDirectory = sImagePath;
             }
             return currentDirectory;

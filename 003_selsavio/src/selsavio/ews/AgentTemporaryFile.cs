@@ -38,7 +38,7 @@ namespace selsavio.ews
         {
             StringBuilder sb = new StringBuilder(260);
             sb.Append(AgentSupport.GetCurrentDirectory());
-            sb.Append("temp\\ODS");
+            sb.Append("temp" + Path.DirectorySeparatorChar + "ODS");
             sb.Append(Thread.CurrentThread.ManagedThreadId.ToString());
             sb.Append(".");
             sb.Append(Environment.TickCount.ToString());

@@ -82,6 +82,13 @@ namespace selsavio.ews
 
         public void SetServer(string server) { Props.Server = server; }
 
+        public FScipScanType GetScanningParams(ref FScipDirectionFlag puDirection, ref FScipQuarantine puQuarantine)
+        {
+            puDirection = FScipDirectionFlag.Unknown;
+            puQuarantine = (m_set.VirusScanning.Quarantine || m_set.Grayware.Quarantine) ? FScipQuarantine.QuarantineDetected : FScipQuarantine.DontQuarantine;
+            return (m_set.VirusScanning.AttemptToDisinfect && m_CanBeCured) ? FScipScanType.ScanAndDisinfect : FScipScanType.ScanOnly;
+        }
+
         public string GetScanOptions()
         {
             StringBuilder sb = new StringBuilder(2048);

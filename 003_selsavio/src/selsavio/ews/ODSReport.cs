@@ -148,7 +148,7 @@ public bool CreateReport( AgentFSMAProvider fsmaProvider,
 					if( !System.IO.Directory.Exists( reports_folder ) ) {
 						System.IO.Directory.CreateDirectory( reports_folder );
 					}
-					reports_folder += "\\";
+					reports_folder += Path.DirectorySeparatorChar;
 
 		            string baseName = "VALTAZO_";
                     if (!string.IsNullOrEmpty(settings.TaskName))

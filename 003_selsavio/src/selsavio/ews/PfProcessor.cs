@@ -516,7 +516,7 @@ namespace selsavio.ews
 				"fileName : '{0}'", fileName);
 			try
 			{
-				string dir = fileName.Remove(fileName.LastIndexOf('\\') + 1);
+				string dir = fileName.Remove(fileName.LastIndexOf(Path.DirectorySeparatorChar) + 1);
 				tempName = dir + "ODS" + Environment.TickCount;
 
 				FileStream fs = new FileStream(tempName, FileMode.Create, FileAccess.Write, FileShare.None);

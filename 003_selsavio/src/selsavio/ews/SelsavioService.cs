@@ -619,8 +619,8 @@ namespace selsavio.ews
                                 }
                                 else
                                 {
-                                    status = bAborted ? SCAN_STATUS.ssSESAborted : (statistics.MB.EntriesScanned == statistics.MB.EntriesToScan && statistics.PF.EntriesScanned == statistics.PF.EntriesToScan ?
-                                                SCAN_STATUS.ssSESSuccessful : SCAN_STATUS.ssSESSuccessfulWithErrors);
+                                    status = bAborted ? SCAN_STATUS.ssSODSAborted : (statistics.MB.EntriesScanned == statistics.MB.EntriesToScan && statistics.PF.EntriesScanned == statistics.PF.EntriesToScan ?
+                                                SCAN_STATUS.ssSODSSuccessful : SCAN_STATUS.ssSODSSuccessfulWithErrors);
                                 }
 
                                 statistics.Report.CreateReport(gFsmaProvider, startTime, stopTime, status, settings, statistics);

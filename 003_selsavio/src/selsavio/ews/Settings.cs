@@ -961,6 +961,16 @@ namespace selsavio.ews
             ScanAllExceptExcluded = 3
         }
 
+        internal static class MB_MODES
+        {
+            public const int MBS_DISABLED = (int)ScanType.ScanDisabled, MBS_ALL = (int)ScanType.ScanAll, MBS_INCLUDED = (int)ScanType.ScanIncluded, MBS_EXCLUDED = (int)ScanType.ScanAllExceptExcluded;
+        }
+
+        internal static class PubfolderScanningMode
+        {
+            public const int disabled = (int)ScanType.ScanDisabled, scan_all = (int)ScanType.ScanAll, scan_include = (int)ScanType.ScanIncluded, scan_exclude = (int)ScanType.ScanAllExceptExcluded;
+        }
+
         #endregion inner types
     }
 }

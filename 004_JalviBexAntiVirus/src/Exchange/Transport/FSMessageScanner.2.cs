@@ -801,7 +801,7 @@ namespace JalviBex.AntiVirus.Exchange.Transport
 				{
 					using(FSTnefItemScanner sc = new FSTnefItemScanner(ac, idx, name, m_props, m_set, m_messageShouldBeStopped))
 					{
-						sc.Type = bOle ? FSMessageItem.Types.OleObject : FSMessageItem.Types.File;
+						sc.Type = bOle ? FSMessageItem.Types.OleObject : FSMessageItem.Types.Attachment;
 						processAttachment(sc, mDepth, 1);
 					}
 
@@ -875,7 +875,7 @@ namespace JalviBex.AntiVirus.Exchange.Transport
 
 					using(FSMimeItemScanner sc = new FSMimeItemScanner(part, strFileName, m_props, m_set, m_messageShouldBeStopped))
 					{
-						sc.Type = bBody ? FSMessageItem.Types.Body : FSMessageItem.Types.File;
+						sc.Type = bBody ? FSMessageItem.Types.MessageBody : FSMessageItem.Types.Attachment;
 
 						if(bBody)
 							processBody(sc);
@@ -2081,7 +2081,7 @@ namespace JalviBex.AntiVirus.Exchange.Transport
 			{
 				// Create temporary file:
 				String guidString = Guid.NewGuid().ToString();
-				String stringPathToSaveATemporaryMessage = m_set.tempFolder + @"\" + guidString;
+				String stringPathToSaveATemporaryMessage = Path.Combine(m_set.tempFolder, guidString);
 				strPathToSavedFile = stringPathToSaveATemporaryMessage;
 
 				FSTrace.Trace(FSTrace.SEVR_INFO, "Creating FileStream for '{0}'", strPathToSavedFile);

@@ -261,6 +261,20 @@ namespace JalviBex.AntiVirus.Exchange.Transport
             return this.Props.Recipient;
         }
 
+        public FScipScanType GetScanningParams(ref FScipDirectionFlag puDirection, ref FScipQuarantine puQuarantine)
+        {
+            switch ((FSMessageType)m_set.mtype)
+            {
+                case FSMessageType.inboundMessage: puDirection = FScipDirectionFlag.Inbound; break;
+                case FSMessageType.outboundMessage: puDirection = FScipDirectionFlag.Outbound; break;
+                default: puDirection = FScipDirectionFlag.Internal; break;
+            }
+            puQuarantine = m_set.AttScanQuarantine ? FScipQuarantine.QuarantineDetected : FScipQuarantine.DontQuarantine;
+
+            // a message to be stopped is not worth disinfecting
+            return (m_set.AttScanDisinfect && !m_stopMessage) ? FScipScanType.ScanAndDisinfect : FScipScanType.ScanOnly;
+        }
+
         public void SetServer(String server)
         {
             this.Props.Server = server;

@@ -57,6 +57,16 @@ namespace JalviBex.AntiVirus.Exchange.Transport {
             return this.Props.Recipient;
         }
 
+        public FScipScanType GetScanningParams(ref FScipDirectionFlag puDirection, ref FScipQuarantine puQuarantine) {
+            switch ((FSMessageType)m_set.mtype) {
+                case FSMessageType.inboundMessage: puDirection = FScipDirectionFlag.Inbound; break;
+                case FSMessageType.outboundMessage: puDirection = FScipDirectionFlag.Outbound; break;
+                default: puDirection = FScipDirectionFlag.Internal; break;
+            }
+            puQuarantine = FScipQuarantine.DontQuarantine;
+            return FScipScanType.ScanOnly;
+        }
+
         public void SetServer(string server) {
             this.Props.Server = server;
         }

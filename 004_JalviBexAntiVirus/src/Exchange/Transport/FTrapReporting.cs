@@ -2,7 +2,7 @@ namespace JalviBex.AntiVirus.Exchange.Transport
 {
 	public enum FSTrapSeverity: int
 	{
-		REPORT_NONE  = 0,
+		REPORT_NONE  = 0, None = REPORT_NONE,
 		REPORT_INFO  = 1,
 		REPORT_WARN  = 2,
 		REPORT_ERR   = 3,

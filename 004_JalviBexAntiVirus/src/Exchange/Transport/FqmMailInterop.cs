@@ -54,7 +54,7 @@ namespace JalviBex.AntiVirus.Exchange.Transport
                 return;
             }
 
-            strPathToFqmDirectory += @"\fqmAssembly.dll";
+            strPathToFqmDirectory = System.IO.Path.Combine(strPathToFqmDirectory, "fqmAssembly.dll");
 
             FSTrace.Trace(FSTrace.SEVR_INFO, "Path to Fqm interop assembly: '{0}...'", strPathToFqmDirectory);
 

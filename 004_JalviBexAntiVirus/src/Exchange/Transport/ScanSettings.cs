@@ -478,7 +478,7 @@ namespace JalviBex.AntiVirus.Exchange.Transport
                 {
                     ss = ss.Remove(0, 2);
                     tmpt_fld = System.Reflection.Assembly.GetExecutingAssembly().Location;
-                    tmpt_fld = tmpt_fld.Remove(tmpt_fld.LastIndexOf('\\') + 1);
+                    tmpt_fld = tmpt_fld.Remove(tmpt_fld.LastIndexOf(System.IO.Path.DirectorySeparatorChar) + 1);
                     tmpt_fld += ss;
                 }
                 else { tmpt_fld = ss; }
@@ -486,7 +486,7 @@ namespace JalviBex.AntiVirus.Exchange.Transport
             else
             {
                 fld_loc = System.Reflection.Assembly.GetExecutingAssembly().Location;
-                fld_loc = fld_loc.Remove(fld_loc.LastIndexOf('\\') + 1);
+                fld_loc = fld_loc.Remove(fld_loc.LastIndexOf(System.IO.Path.DirectorySeparatorChar) + 1);
                 tmpt_fld = fld_loc + @"temp";
             }
             tempFolder = tmpt_fld;

@@ -13,6 +13,7 @@ namespace JalviBex.AntiVirus.Exchange.Transport
         public static int FileListType_Keywords = 0;
         public static int FileListType_File_patterns = 1;
         public static int FileListType_Email_addresses = 2;
+        public static int CantScanResult = (int)JalviBex.Scip.Client.FScipScanResultCode.SRC_FAILURE;
 
 
         //MessageTemplateActive

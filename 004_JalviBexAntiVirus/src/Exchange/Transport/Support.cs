@@ -221,9 +221,9 @@ namespace JalviBex.AntiVirus.Exchange.Transport
             StringBuilder fileName = new StringBuilder(260);
 
             fileName.Append(folder);
-            if(!folder.EndsWith("\\"))
+            if(!folder.EndsWith(System.IO.Path.DirectorySeparatorChar.ToString()))
             {
-                fileName.Append('\\');
+                fileName.Append(System.IO.Path.DirectorySeparatorChar);
             }
             fileName.AppendFormat("SYNETRA{0:X}{1:X}{2:X}.TMP",
                 (uint) System.Threading.Thread.CurrentThread.ManagedThreadId,
@@ -277,9 +277,9 @@ namespace JalviBex.AntiVirus.Exchange.Transport
             StringBuilder fileName = new StringBuilder(260); 
 
             fileName.Append(folder);
-            if(!folder.EndsWith("\\"))
+            if(!folder.EndsWith(System.IO.Path.DirectorySeparatorChar.ToString()))
             {
-                fileName.Append('\\');
+                fileName.Append(System.IO.Path.DirectorySeparatorChar);
             }
             fileName.AppendFormat("FS{0:X}{1:X}.EML",
                 (uint) System.Threading.Interlocked.Increment(ref _PickUpIncrem),

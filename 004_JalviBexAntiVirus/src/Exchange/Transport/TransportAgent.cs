@@ -356,7 +356,7 @@ namespace JalviBex.AntiVirus.Exchange.Transport
                 StringBuilder sbMessageData = new StringBuilder(8192);
                 string strTwoRecipients = null;
                 {
-                    string strDataFilePath = scanSettings.tempFolder + @"\" + arrHeadRefldDataValues[3];
+                    string strDataFilePath = System.IO.Path.Combine(scanSettings.tempFolder, arrHeadRefldDataValues[3]);
                     if (!IsPathInsideFolder(scanSettings.tempFolder, strDataFilePath))
                     {
                         FSTrace.Trace(FSTrace.SEVR_ERR, "Reprocessing: data file '{0}' is outside of the temp folder. Exit.", arrHeadRefldDataValues[3]);
@@ -526,7 +526,7 @@ namespace JalviBex.AntiVirus.Exchange.Transport
 
         private static bool IsPathInsideFolder(string strFolder, string strPath)
         {
-            string strBase = System.IO.Path.GetFullPath((strFolder ?? "").TrimEnd('\\', '/') + @"\");
+            string strBase = System.IO.Path.GetFullPath((strFolder ?? "").TrimEnd('\\', '/') + System.IO.Path.DirectorySeparatorChar);
             string strFull = System.IO.Path.GetFullPath(strPath);
             return strFull.StartsWith(strBase, StringComparison.OrdinalIgnoreCase);
         }

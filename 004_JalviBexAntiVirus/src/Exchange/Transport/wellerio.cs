@@ -32,8 +32,8 @@ namespace JalviBex.AntiVirus.Exchange.Transport
                 try
                 {
                     String xmlSetFile = System.Reflection.Assembly.GetExecutingAssembly().Location;
-                    xmlSetFile = xmlSetFile.Remove(xmlSetFile.LastIndexOf('\\') + 1);
-                    xmlSetFile += @"temp\";
+                    xmlSetFile = xmlSetFile.Remove(xmlSetFile.LastIndexOf(Path.DirectorySeparatorChar) + 1);
+                    xmlSetFile += "temp" + Path.DirectorySeparatorChar;
                     xmlSetFile += m_XmlSettings;
                     ser = new XmlSerializer(typeof(Settings));
                     fileStream = new FileStream(xmlSetFile, FileMode.Open, FileAccess.Read, FileShare.Read);
@@ -443,8 +443,8 @@ namespace JalviBex.AntiVirus.Exchange.Transport
                     try
                     {
                         String xmlSetFile = System.Reflection.Assembly.GetExecutingAssembly().Location;
-                        xmlSetFile = xmlSetFile.Remove(xmlSetFile.LastIndexOf('\\') + 1);
-                        xmlSetFile += @"temp\";
+                        xmlSetFile = xmlSetFile.Remove(xmlSetFile.LastIndexOf(Path.DirectorySeparatorChar) + 1);
+                        xmlSetFile += "temp" + Path.DirectorySeparatorChar;
                         xmlSetFile += m_XmlSettings;
                         if (File.Exists(xmlSetFile))
                         {
@@ -658,7 +658,7 @@ namespace JalviBex.AntiVirus.Exchange.Transport
         public static string GetCurrentDirectory()
         {
             String szCurDir = System.Reflection.Assembly.GetExecutingAssembly().Location;
-            szCurDir = szCurDir.Remove(szCurDir.LastIndexOf('\\') + 1);
+            szCurDir = szCurDir.Remove(szCurDir.LastIndexOf(Path.DirectorySeparatorChar) + 1);
             return szCurDir;
         }
 

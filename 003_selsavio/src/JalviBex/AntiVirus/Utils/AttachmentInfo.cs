@@ -141,7 +141,7 @@ namespace JalviBex.AntiVirus.Utils
     }
 
 
-    internal static class FSAttInfoSupport
+    internal static partial class FSAttInfoSupport
     {
         static string sScanError;
         static string sUnallowed;
@@ -208,7 +208,7 @@ namespace JalviBex.AntiVirus.Utils
                 qtype = QTYPE.QUARANTINE_UNKNOWN;
                 if (String.IsNullOrEmpty(fileName))
                     return false;
-                JalviBex.Management.FSTrace.Trace(JalviBex.Management.FSTrace.SEVR_INFO, 
+                FSTrace.Trace(FSTrace.SEVR_INFO, 
                                                  "IsItVirusInfoFile('{0}')", fileName);
                 bool bIsReplacementFile = (String.Compare(fileName, defReplacementFile, true) == 0); 
                 string detectedReplFile = defReplacementFile;
@@ -341,29 +341,29 @@ namespace JalviBex.AntiVirus.Utils
                 }
                 
                 res = new AttInfoProperties(name, size1, type, threat, server, qid, creator);
-                JalviBex.Management.FSTrace.Trace(JalviBex.Management.FSTrace.SEVR_INFO,
+                FSTrace.Trace(FSTrace.SEVR_INFO,
                                                  "Detected:'{0}'", detectedReplFile);
-                JalviBex.Management.FSTrace.Trace(JalviBex.Management.FSTrace.SEVR_INFO,
+                FSTrace.Trace(FSTrace.SEVR_INFO,
                                                  "FileName:'{0}'", res.Name);
-                JalviBex.Management.FSTrace.Trace(JalviBex.Management.FSTrace.SEVR_INFO, 
+                FSTrace.Trace(FSTrace.SEVR_INFO, 
                                                  "FileSize:'{0}'", res.Size);
-                JalviBex.Management.FSTrace.Trace(JalviBex.Management.FSTrace.SEVR_INFO,
+                FSTrace.Trace(FSTrace.SEVR_INFO,
                                                  "Type    :'{0}'", res.ThreatType);
-                JalviBex.Management.FSTrace.Trace(JalviBex.Management.FSTrace.SEVR_INFO, 
+                FSTrace.Trace(FSTrace.SEVR_INFO, 
                                                  "Threat  :'{0}'", res.Threat);
-                JalviBex.Management.FSTrace.Trace(JalviBex.Management.FSTrace.SEVR_INFO, 
+                FSTrace.Trace(FSTrace.SEVR_INFO, 
                                                  "Server  :'{0}'", res.Server);
-                JalviBex.Management.FSTrace.Trace(JalviBex.Management.FSTrace.SEVR_INFO,
+                FSTrace.Trace(FSTrace.SEVR_INFO,
                                                  "Qid     :'{0}'", res.Qid);
-                JalviBex.Management.FSTrace.Trace(JalviBex.Management.FSTrace.SEVR_INFO,
+                FSTrace.Trace(FSTrace.SEVR_INFO,
                                                  "Creator :'{0}'", res.Creator);
-                JalviBex.Management.FSTrace.Trace(JalviBex.Management.FSTrace.SEVR_INFO,
+                FSTrace.Trace(FSTrace.SEVR_INFO,
                                                  "QTYPE   :'{0}'", qtype);
                 return true;
             }
             catch (Exception ex)
             {
-                JalviBex.Management.FSTrace.Trace(JalviBex.Management.FSTrace.SEVR_ERR, 
+                FSTrace.Trace(FSTrace.SEVR_ERR, 
                                     "IsItVirInfoFile() Failed : '{0}'", ex.Message);
                 res = null;
                 qtype = QTYPE.QUARANTINE_UNKNOWN;
