@@ -271,7 +271,6 @@ namespace JalviBex.AntiVirus.Exchange.Transport
             }
             puQuarantine = m_set.AttScanQuarantine ? FScipQuarantine.QuarantineDetected : FScipQuarantine.DontQuarantine;
 
-            // a message to be stopped is not worth disinfecting
             return (m_set.AttScanDisinfect && !m_stopMessage) ? FScipScanType.ScanAndDisinfect : FScipScanType.ScanOnly;
         }
 
