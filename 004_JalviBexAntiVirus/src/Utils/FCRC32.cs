@@ -29,6 +29,10 @@ namespace JalviBex.AntiVirus.Utils
 
 		public static uint GetCRC32(byte[] buffer, int offset, int count, uint crc)
 		{
+			if (m_table == null)
+			{
+				init();
+			}
 			uint c = crc ^ 0xFFFFFFFFu;
 			for (int i = offset; i < offset + count; i++)
 			{
