@@ -396,6 +396,8 @@ namespace JalviBex.AntiVirus.Utils
             sb.Append(Environment.NewLine);
             sb.Append("Creator="); sb.Append(res.Creator); 
             sb.Append(Environment.NewLine);
+            // the replacement file has CRLF line ends on every platform
+            sb.Replace("\r\n", "\n").Replace("\n", "\r\n");
 
             byte[] bytes = System.Text.Encoding.UTF8.GetBytes(sb.ToString());
             byte[] bytesTemp = new byte[bytes.Length + 3];
