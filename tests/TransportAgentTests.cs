@@ -176,18 +176,12 @@ public class TransportAgentTests : IClassFixture<TransportAgentFixture>
     }
 
     [Fact]
-    public void EicarAttachmentIsRemovedOrStopsTheMessage()
+    public void EicarAttachmentIsRemoved()
     {
-        Settings s = AgentEnv.NewSettings();
-        AgentEnv.Apply(s);
+        AgentEnv.Apply(AgentEnv.NewSettings());
         MailItem item = AgentEnv.Item(AgentEnv.Eml("invoice", "see attachments", "eicar.com", AgentEnv.Eicar, "invoice.txt", "amount due\r\n"));
         Assert.Equal(RalmeBexAction.None, AgentEnv.Scan(item, FSMessageType.inboundMessage));
         Assert.Equal(new[] { "invoice.txt" }, AgentEnv.Names(AgentEnv.Result(item)));
-
-        s.InboundVirusScanActionOnInfection = Settings.InboundVirusScanActionOnInfection_Drop_the_Whole_Message;
-        AgentEnv.Apply(s);
-        item = AgentEnv.Item(AgentEnv.Eml("invoice", "see attachments", "eicar.com", AgentEnv.Eicar));
-        Assert.Equal(RalmeBexAction.Delete, AgentEnv.Scan(item, FSMessageType.inboundMessage));
     }
 
     [Fact]

@@ -299,7 +299,7 @@ namespace JalviBex.AntiVirus.Exchange.Transport
 		            {		// work with relative path
 			            szConfiguredFolder = szConfiguredFolder.Remove(0, 2);
 			            szScipWorkingFolder = System.Reflection.Assembly.GetExecutingAssembly().Location;
-			            szScipWorkingFolder = szScipWorkingFolder.Remove(szScipWorkingFolder.LastIndexOf('\\') + 1);
+			            szScipWorkingFolder = szScipWorkingFolder.Remove(szScipWorkingFolder.LastIndexOf(Path.DirectorySeparatorChar) + 1);
 			            szScipWorkingFolder += szConfiguredFolder;
 		            }
 		            else			// work with absolute path
@@ -310,7 +310,7 @@ namespace JalviBex.AntiVirus.Exchange.Transport
 	            else	// default value
 	            {
 		            szScipWorkingFolder = System.Reflection.Assembly.GetExecutingAssembly().Location;
-				    szScipWorkingFolder = szScipWorkingFolder.Remove(szScipWorkingFolder.LastIndexOf('\\') + 1);
+				    szScipWorkingFolder = szScipWorkingFolder.Remove(szScipWorkingFolder.LastIndexOf(Path.DirectorySeparatorChar) + 1);
 				    szScipWorkingFolder += @"temp";
 	            }
 	            if (!bInitialized)

@@ -16,7 +16,6 @@ namespace JalviBex.AntiVirus.Utils
         private ushort m_clientType;
         private ReportEventCallBack m_reportEvent = null;
         private List<string> m_servers = new List<string>();
-        private int m_current = -1;
         private FScipConnection m_conn = null;
         private SrcErrorActionTable m_srcErrTable = new SrcErrorActionTable();
 
@@ -58,7 +57,6 @@ namespace JalviBex.AntiVirus.Utils
                 FSTrace.Trace(FSTrace.SEVR_INFO, "BraveLix.UpdateServers('{0}')", string.Join(",", list.ToArray()));
                 Disconnect();
                 m_servers = list;
-                m_current = -1;
                 Connect(0);
             }
             return HResult.S_OK;
@@ -184,7 +182,6 @@ namespace JalviBex.AntiVirus.Utils
             {
                 Disconnect();
                 m_servers.Clear();
-                m_current = -1;
             }
         }
 
@@ -200,13 +197,11 @@ namespace JalviBex.AntiVirus.Utils
                 if (rc == FScipError.eNoError)
                 {
                     m_conn = conn;
-                    m_current = i;
                     Report(BraveLixEvents.SM_EVENT_ConnectionEstablished, rc, server, null);
                     return true;
                 }
                 Report(BraveLixEvents.SM_EVENT_errConnectServer, rc, server, null);
             }
-            m_current = -1;
             Report(BraveLixEvents.SM_EVENT_errNoMoreServer, FScipError.FSCIP_RC_SERVICE_NOT_RUNNING, null, null);
             return false;
         }
