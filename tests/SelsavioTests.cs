@@ -144,6 +144,26 @@ public class SelsavioTests : IDisposable
     }
 
     [Fact]
+    public void Disinfection_ReplacesArchiveByCleanedOne()
+    {
+        // a.zip (deflated): eicar.txt and readme.txt
+        const string Zip = "UEsDBBQAAAAIAHUWi108z1FoRgAAAEQAAAAJAAAAZWljYXIudHh0izD1VwxQdXAMiDaJCYiKMDXRCIjTNHd21jSvVXH1dHYM0g0OcfRzcQxy0XX0C/EM8wwKDdYNcQ0O0XXz9HFVVPHQ9tACAFBLAwQUAAAACAB1FotdBaah5QoAAAAIAAAACgAAAHJlYWRtZS50eHQrSk1MUchN5QIAUEsBAhQDFAAAAAgAdRaLXTzPUWhGAAAARAAAAAkAAAAAAAAAAAAAAKSBAAAAAGVpY2FyLnR4dFBLAQIUAxQAAAAIAHUWi10FpqHlCgAAAAgAAAAKAAAAAAAAAAAAAACkgW0AAAByZWFkbWUudHh0UEsFBgAAAAACAAIAbwAAAJ8AAAAAAA==";
+        Policy(A + "1.300.30.20.100", p => p.Value = "1");
+        File.WriteAllText(Path.Combine(store, "alice@example.com/Inbox/virus.eml"), "From: sender@example.org\r\nSubject: Zipped\r\nMIME-Version: 1.0\r\n" +
+            "Content-Type: multipart/mixed; boundary=b\r\n\r\n--b\r\nContent-Type: text/plain\r\n\r\nhello\r\n--b\r\nContent-Type: application/zip\r\n" +
+            "Content-Disposition: attachment; filename=a.zip\r\nContent-Transfer-Encoding: base64\r\n\r\n" + Zip + "\r\n--b--\r\n");
+        Run("/ods");
+
+        // the whole cleaned archive is written back: readme.txt and the end of the central directory, no eicar.txt
+        string zip = Attachments("alice@example.com/Inbox/virus.eml").Single();
+        Assert.StartsWith("a.zip: PK", zip);
+        Assert.Contains("readme.txt", zip);
+        Assert.Contains("PK\u0005\u0006", zip);
+        Assert.DoesNotContain("eicar.txt", zip);
+        Assert.Contains("a.zip\tDisinfected\tEICAR-Test-File", File.ReadAllText(Path.Combine(Bin, "synetra_rpt.log")));
+    }
+
+    [Fact]
     public void IncrementalScan_ScansOnlyNewerItems()
     {
         Policy(A + "1.300.30.1.100", p => p.Value = "1");

@@ -187,6 +187,7 @@ namespace selsavio.ews
                 {
                     return -2147467259;// E_FAIL
                 }
+                m_Stream.Seek((long)pos, SeekOrigin.Begin);
                 m_Stream.Write(buffer, 0, (int)size);
                 written = size;
                 if (size == 0)

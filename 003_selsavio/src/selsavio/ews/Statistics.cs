@@ -29,8 +29,6 @@ namespace selsavio.ews
         public long Stripped { get { return Interlocked.Read(ref mStripped); } set { Interlocked.Add(ref mStripped, value); } }
         public long Suspicious { get { return Interlocked.Read(ref mSuspicious); } set { Interlocked.Add(ref mSuspicious, value); } }
 
-        public string LastInfection { get { return mLastInfection; } }
-
         public void SetLastInfection(string infection)
         {
             mLastInfection = infection;
