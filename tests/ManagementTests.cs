@@ -150,15 +150,22 @@ public class ManagementTests : IDisposable
     }
 
     [Fact]
-    public void WithoutAnAgentTheProviderHasNoSession()
+    public void WithoutAnAgentTheProviderWaitsForIt()
     {
         using (RegistryKey key = Registry.LocalMachine.CreateSubKey(AgentKey))
             key.DeleteValue("Path", false);
         Assert.Throws<FSMAException>(() => Session.Factory.Instance.Create(new OID(Base)));
         using (FSMAProvider provider = new FSMAProvider(OID.Factory.Instance, Session.Factory.Instance, MessagePump.Factory.Instance, Base, new string[0], null))
+        using (ManualResetEvent up = new ManualResetEvent(false))
         {
+            provider.OnSession += () => { if (provider.FSMASession != null) up.Set(); };
             provider.Start();
             Assert.Null(provider.FSMASession);
+
+            // the agent comes up later: the provider opens its session then
+            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(AgentKey))
+                key.SetValue("Path", mFolder);
+            Assert.True(up.WaitOne(15000));
         }
     }
 

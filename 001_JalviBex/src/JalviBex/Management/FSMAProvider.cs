@@ -23,6 +23,7 @@ namespace JalviBex.Management {
 		private msclr.SessionHandle mSession = new msclr.SessionHandle();
 		private msclr.MessagePumpHandle mMsgPump = new msclr.MessagePumpHandle();
 		private Thread mPumpThread;
+		private ManualResetEvent mDisposed = new ManualResetEvent(false);
 
 		public FSMAProvider(IOID.IFactory oidFactory, ISession.IFactory sessionFactory, IMessagePump.IFactory msgPumpFactory, string oid, string[] oids2ch, Tracer t) {
 			mOidFactory = oidFactory;
@@ -37,7 +38,25 @@ namespace JalviBex.Management {
 			get { return mSession.get(); }
 		}
 
+		// while the agent is not there, the session is opened again every few seconds until it is up
 		public void Start() {
+			if (!open()) {
+				Thread retry = new Thread(new ThreadStart(retryOpen));
+				retry.IsBackground = true;
+				retry.Start();
+			}
+		}
+
+		private void retryOpen() {
+			while (!mDisposed.WaitOne(RetryInterval)) {
+				if (open())
+					return;
+			}
+		}
+
+		private const int RetryInterval = 5000;
+
+		private bool open() {
 			try {
 				ISession session;
 				using (msclr.OidHandle moduleOid = new msclr.OidHandle(mOidFactory.Create(mOid))) {
@@ -63,10 +82,11 @@ namespace JalviBex.Management {
 				trace("FSMAProvider.Start({0}) failed: {1}", mOid, e.Message);
 				mMsgPump.reset();
 				mSession.reset();
-				return;
+				return false;
 			}
 			trace("FSMAProvider: session {0} is open", mOid);
 			raiseOnSession();
+			return true;
 		}
 
 		private void runPump() {
@@ -96,6 +116,7 @@ namespace JalviBex.Management {
 		}
 
 		public void Dispose() {
+			mDisposed.Set();
 			if (mSession.get() == null)
 				return;
 			mSession.reset();
