@@ -72,7 +72,7 @@ namespace ScannerServer
 
             if (On("virus-check", true))
             {
-                v = ScanObject(name, content, 0);
+                v = ScanObject(name, content, text, 0);
                 if (v.Result != FScipScanResultCode.eNotInfected)
                     return v;
             }
@@ -118,11 +118,10 @@ namespace ScannerServer
             return v;
         }
 
-        // Scans one object: a plain file, or a zip archive (depth = how many archives enclose it).
-        private Verdict ScanObject(string name, byte[] content, int depth)
+        // Scans one object (text: its bytes as Latin-1): a plain file, or a zip archive (depth = how many archives enclose it).
+        private Verdict ScanObject(string name, byte[] content, string text, int depth)
         {
             Verdict v = new Verdict();
-            string text = Encoding.GetEncoding(28591).GetString(content);
             if (text.Contains(EicarSignature))
             {
                 v.Result = FScipScanResultCode.DETECTION_VIRUS;
@@ -183,7 +182,7 @@ namespace ScannerServer
                             }
                         }
                         else
-                            v = ScanObject(entry.Name, data, level);
+                            v = ScanObject(entry.Name, data, Encoding.GetEncoding(28591).GetString(data), level);
                     }
 
                     if (v.Result == FScipScanResultCode.DETECTION_VIRUS || v.Result == FScipScanResultCode.DETECTION_DISINFECTED)

@@ -26,7 +26,6 @@ namespace JalviBex.AntiVirus.Utils
 
         public SrcErrorActionTable SrcErrProcessingTable
         {
-            get { return m_srcErrTable; }
             set { m_srcErrTable = value; }
         }
 
@@ -57,7 +56,7 @@ namespace JalviBex.AntiVirus.Utils
                 FSTrace.Trace(FSTrace.SEVR_INFO, "BraveLix.UpdateServers('{0}')", string.Join(",", list.ToArray()));
                 Disconnect();
                 m_servers = list;
-                Connect(0);
+                Connect();
             }
             return HResult.S_OK;
         }
@@ -67,7 +66,7 @@ namespace JalviBex.AntiVirus.Utils
             lock (m_lock)
             {
                 uint count = 0;
-                if (m_conn == null && !Connect(0))
+                if (m_conn == null && !Connect())
                 {
                     return 0;
                 }
@@ -105,7 +104,7 @@ namespace JalviBex.AntiVirus.Utils
                 int attempts = m_servers.Count + 1;
                 do
                 {
-                    if (m_conn == null && !Connect(0))
+                    if (m_conn == null && !Connect())
                     {
                         return SrcError(SrcErrorEnum.seEvtNoEngines, FScipError.FSCIP_RC_SERVICE_NOT_RUNNING, ref pResult, ref sResult);
                     }
@@ -118,7 +117,7 @@ namespace JalviBex.AntiVirus.Utils
                         // the server went away: report it and go on with the first one that answers
                         Report(BraveLixEvents.SM_EVENT_errConnectServer, rc, server, null);
                         Disconnect();
-                        if (!Connect(0))
+                        if (!Connect())
                         {
                             return SrcError(SrcErrorEnum.seEvtNoEngines, rc, ref pResult, ref sResult);
                         }
@@ -185,10 +184,10 @@ namespace JalviBex.AntiVirus.Utils
             }
         }
 
-        // Connects to the first server that answers, trying the list from index 'first' on.
-        private bool Connect(int first)
+        // Connects to the first server of the list that answers.
+        private bool Connect()
         {
-            for (int i = first; i < m_servers.Count; i++)
+            for (int i = 0; i < m_servers.Count; i++)
             {
                 string server = m_servers[i];
                 int colon = server.LastIndexOf(':');
