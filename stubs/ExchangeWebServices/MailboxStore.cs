@@ -415,8 +415,6 @@ namespace ExchangeWebServices
                 {
                     case ContainmentModeType.FullString:
                         return string.Equals(value, constant, comparison);
-                    case ContainmentModeType.Prefixed:
-                        return value.StartsWith(constant, comparison);
                     default:
                         return value.IndexOf(constant, comparison) >= 0;
                 }

@@ -86,7 +86,6 @@ namespace ExchangeWebServices
     public enum ContainmentModeType
     {
         FullString,
-        Prefixed,
         Substring,
     }
 

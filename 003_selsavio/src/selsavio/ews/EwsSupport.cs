@@ -294,8 +294,7 @@ namespace selsavio.ews
         /// <returns>Last element of the full type name</returns>
         public static string GetTypeLastNamespaceElement(Type t)
         {
-            string name = t.FullName;
-            return name.Substring(name.LastIndexOf('.') + 1);
+            return t.Name;
         }
 
         #region internals

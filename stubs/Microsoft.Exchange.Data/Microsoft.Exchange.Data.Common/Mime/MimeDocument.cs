@@ -23,14 +23,11 @@ namespace Microsoft.Exchange.Data.Mime
 
         public void Load(Stream stream, CachingMode cachingMode)
         {
-            MemoryStream data = new MemoryStream();
-            stream.CopyTo(data);
-            data.Position = 0;
             complianceStatus = MimeComplianceStatus.Compliant;
             MimeEntity entity;
             try
             {
-                entity = MimeEntity.Load(ParserOptions.Default, data);
+                entity = MimeEntity.Load(ParserOptions.Default, stream);
             }
             catch (FormatException)
             {
@@ -47,42 +44,15 @@ namespace Microsoft.Exchange.Data.Mime
 
         public long WriteTo(Stream stream)
         {
-            CountingStream counter = new CountingStream(stream);
-            rootPart.WriteTo(counter);
-            return counter.Count;
+            MemoryStream data = new MemoryStream();
+            rootPart.WriteTo(data);
+            data.WriteTo(stream);
+            return data.Length;
         }
 
         public void Dispose()
         {
             rootPart = null;
-        }
-
-        private sealed class CountingStream : Stream
-        {
-            private readonly Stream inner;
-
-            public CountingStream(Stream inner)
-            {
-                this.inner = inner;
-            }
-
-            public long Count { get; private set; }
-
-            public override bool CanRead { get { return false; } }
-            public override bool CanSeek { get { return false; } }
-            public override bool CanWrite { get { return true; } }
-            public override long Length { get { return Count; } }
-            public override long Position { get { return Count; } set { throw new NotSupportedException(); } }
-            public override void Flush() { inner.Flush(); }
-            public override int Read(byte[] buffer, int offset, int count) { throw new NotSupportedException(); }
-            public override long Seek(long offset, SeekOrigin origin) { throw new NotSupportedException(); }
-            public override void SetLength(long value) { throw new NotSupportedException(); }
-
-            public override void Write(byte[] buffer, int offset, int count)
-            {
-                inner.Write(buffer, offset, count);
-                Count += count;
-            }
         }
     }
 }
