@@ -12,7 +12,7 @@ using selsavio.ews;
 using Xunit;
 
 // selsavio.exe runs from its start (Main with a task argument) against stand-ins laid out here: the management agent
-// with tests/SelsavioData/policies.txt, an EWS mailbox store (alice, bob and public folders) and the scanner server.
+// with 003_selsavio/policies.txt, an EWS mailbox store (alice, bob and public folders) and the scanner server.
 public class SelsavioTests : IDisposable
 {
     const string A = "1.3.6.1.4.1.2213.20.";
@@ -28,7 +28,7 @@ public class SelsavioTests : IDisposable
     {
         store = Path.Combine(root, "store");
         agent = ManagementAgent.Program.Install(Path.Combine(root, "agent"));
-        File.Copy(Path.Combine(DataFolder(), "policies.txt"), agent.PolicyPath, true);
+        File.Copy(PolicySource(), agent.PolicyPath, true);
         scanner.Start();
         Policy(A + "1.100.70.20", p => p.Value = scanner.Port.ToString());
 
@@ -71,9 +71,9 @@ public class SelsavioTests : IDisposable
         return file;
     }
 
-    static string DataFolder([CallerFilePath] string source = "")
+    static string PolicySource([CallerFilePath] string source = "")
     {
-        return Path.Combine(Path.GetDirectoryName(source), "SelsavioData");
+        return Path.Combine(Path.GetDirectoryName(source), "..", "003_selsavio", "policies.txt");
     }
 
     // the item's attachments: name and decoded text
