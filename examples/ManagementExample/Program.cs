@@ -31,13 +31,15 @@ namespace ManagementExample
                 using (IPolicy scalar = session.ReadPolicy(ModuleOid + ".1.10"))
                     Console.WriteLine("{0} {1} = {2}", scalar.OID, scalar.ValueType, scalar.AsString);
 
-                IPolicy table = Policy.Factory.Instance.Create(IScalarVariable.Type.Table);
-                table.InsertColumn(IScalarVariable.Type.DisplayString);
-                table.InsertColumn(IScalarVariable.Type.Number);
-                table.InsertRow();
-                table[0, 0].Value = "mailbox1";
-                table[0, 1].Value = 1;
-                session.WritePolicy(ModuleOid + ".1.20", table);
+                using (IPolicy table = Policy.Factory.Instance.Create(IScalarVariable.Type.Table))
+                {
+                    table.InsertColumn(IScalarVariable.Type.DisplayString);
+                    table.InsertColumn(IScalarVariable.Type.Number);
+                    table.InsertRow();
+                    table[0, 0].Value = "mailbox1";
+                    table[0, 1].Value = 1;
+                    session.WritePolicy(ModuleOid + ".1.20", table);
+                }
                 using (IPolicy read = session.ReadPolicy(ModuleOid + ".1.20"))
                 {
                     read.InsertRow();

@@ -24,6 +24,7 @@ namespace JalviBex.Management {
 		private msclr.MessagePumpHandle mMsgPump = new msclr.MessagePumpHandle();
 		private Thread mPumpThread;
 		private ManualResetEvent mDisposed = new ManualResetEvent(false);
+		private object mLock = new object();
 
 		public FSMAProvider(IOID.IFactory oidFactory, ISession.IFactory sessionFactory, IMessagePump.IFactory msgPumpFactory, string oid, string[] oids2ch, Tracer t) {
 			mOidFactory = oidFactory;
@@ -49,8 +50,10 @@ namespace JalviBex.Management {
 
 		private void retryOpen() {
 			while (!mDisposed.WaitOne(RetryInterval)) {
-				if (open())
-					return;
+				lock (mLock) {
+					if (mDisposed.WaitOne(0) || open())
+						return;
+				}
 			}
 		}
 
@@ -117,13 +120,15 @@ namespace JalviBex.Management {
 
 		public void Dispose() {
 			mDisposed.Set();
-			if (mSession.get() == null)
-				return;
-			mSession.reset();
-			if (mPumpThread != null)
-				mPumpThread.Join();
-			mPumpThread = null;
-			mMsgPump.reset();
+			lock (mLock) {
+				if (mSession.get() == null)
+					return;
+				mSession.reset();
+				if (mPumpThread != null)
+					mPumpThread.Join();
+				mPumpThread = null;
+				mMsgPump.reset();
+			}
 			trace("FSMAProvider: session {0} is closed", mOid);
 			raiseOnSession();
 		}
