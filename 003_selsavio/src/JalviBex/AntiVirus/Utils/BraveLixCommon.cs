@@ -172,7 +172,7 @@ namespace JalviBex.AntiVirus.Utils {
         case 0:
           return FScipError.FSCIP_ERROR_SUCCESS;
         default:
-          return FScipError.FSCIP_ERROR_SUCCESS;
+          return FScipError.eUnknown;
       }
     }
 

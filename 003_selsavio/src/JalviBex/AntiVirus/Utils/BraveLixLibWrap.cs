@@ -77,9 +77,9 @@ namespace JalviBex.AntiVirus.Utils
                                                         FScipLibOptions.OPT_SHARED_MEMORY_DATA_SIZE, (Int32)dwSharedMemoryDataSize,
                                                         FScipLibOptions.OPT_DEBUG, 0,
                                                         FScipLibOptions.OPT_RESTORE_CONN_INTERVAL, (Int32)dwRestoreConnectionInterval,
-                                                        FScipLibOptions.OPT_SCAN_CONTENT_TIMEOUT, (Int32)dwConnectionTimeout,
-                                                        FScipLibOptions.OPT_SCIP_OP_TIMEOUT, (Int32)dwConnectionTimeout,
-                                                        FScipLibOptions.OPT_LIST_CLIENTS_TIMEOUT, (Int32)dwConnectionTimeout,
+                                                        FScipLibOptions.OPT_SCAN_CONTENT_TIMEOUT, (Int32)g_dwConnectionTimeout,
+                                                        FScipLibOptions.OPT_SCIP_OP_TIMEOUT, (Int32)g_dwConnectionTimeout,
+                                                        FScipLibOptions.OPT_LIST_CLIENTS_TIMEOUT, (Int32)g_dwConnectionTimeout,
                                                         FScipLibOptions.OPT_TEMP_DIR, lpszTempDir,
                                                         FScipLibOptions.OPT_END
                                                    );
@@ -211,9 +211,9 @@ namespace JalviBex.AntiVirus.Utils
                                                         FScipLibOptions.OPT_LOAD_SHARING_METHOD, (Int32)dwLoadSharingMethod,
                                                         FScipLibOptions.OPT_SHARED_MEMORY_DATA_SIZE, (Int32)dwSharedMemoryDataSize,
                                                         FScipLibOptions.OPT_RESTORE_CONN_INTERVAL, (Int32)dwRestoreConnectionInterval,
-                                                        FScipLibOptions.OPT_SCAN_CONTENT_TIMEOUT, (Int32)dwConnectionTimeout,
-                                                        FScipLibOptions.OPT_SCIP_OP_TIMEOUT, (Int32)dwConnectionTimeout,
-                                                        FScipLibOptions.OPT_LIST_CLIENTS_TIMEOUT, (Int32)dwConnectionTimeout,
+                                                        FScipLibOptions.OPT_SCAN_CONTENT_TIMEOUT, (Int32)g_dwConnectionTimeout,
+                                                        FScipLibOptions.OPT_SCIP_OP_TIMEOUT, (Int32)g_dwConnectionTimeout,
+                                                        FScipLibOptions.OPT_LIST_CLIENTS_TIMEOUT, (Int32)g_dwConnectionTimeout,
                                                         FScipLibOptions.OPT_TEMP_DIR, lpszTempDir,
                                                         FScipLibOptions.OPT_END
                                                        );
@@ -242,7 +242,7 @@ namespace JalviBex.AntiVirus.Utils
                                             System.Threading.ManualResetEvent hStopEvent, 
                                             ref FScipScanResultCode pResult,
                                             ulong ulVirusInfoSize, 
-                                            String pszVirusInfo
+                                            ref String pszVirusInfo
                                            )
         {   
             Int32   hr    = BraveLixCommon.MAKE_FSCIP_HERR(FScipError.eUnknown);
