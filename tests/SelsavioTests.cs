@@ -206,14 +206,14 @@ public class SelsavioTests : IDisposable
         string log = Run("weekly");
 
         Assert.DoesNotContain("EICAR-STANDARD", Item("alice@example.com/Inbox/virus.eml"));
-        // the Quarantine Manager (a COM server) is not there: the attachment stays
-        Assert.Contains("run.exe: MZ", Attachments("alice@example.com/Inbox/tool.eml"));
+        // the Quarantine Manager (a COM server) is not there: the attachment stays, with no replacement text file
+        Assert.Equal(new[] { "run.exe: MZ" }, Attachments("alice@example.com/Inbox/tool.eml"));
         Assert.Contains("EICAR-STANDARD", Item("bob@example.com/Inbox/virus.eml"));
         Assert.Contains("EICAR-STANDARD", Item("Public Folders/Sales/offer.eml"));
 
         string report = Directory.GetFiles(Path.Combine(Bin, "Reports"), "VALTAZO_Weekly scan_*.htm").Single();
         Assert.Contains("<tr><td>Status</td><td>Completed</td></tr>", File.ReadAllText(report));
-        Assert.Contains("run.exe</td><td>Unallowed</td><td>Was not stripped due to quarantine failure</td>", File.ReadAllText(report));
+        Assert.Contains("run.exe</td><td>Unallowed</td><td>Was not stripped due to quarantine failure</td><td>None</td>", File.ReadAllText(report));
         string[] row = PolicyFile.Load(agent.PolicyPath).First(p => p.Oid == A + "4.30").Rows.Single();
         Assert.Equal("WEEKLY", row[0]);
         Assert.Equal(report, row[2]);

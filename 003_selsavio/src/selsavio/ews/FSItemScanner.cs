@@ -390,7 +390,7 @@ namespace selsavio.ews
                     catch (Exception e)
                     {
                         FSTrace.Trace(FSTrace.SEVR_ERR, "QuarantineAttachment() Failed : {0}", e.Message);
-                        m_quarantineId = 0;
+                        m_quarantineId = -1;
                         result = false;
                     }
                 }

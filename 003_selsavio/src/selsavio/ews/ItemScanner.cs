@@ -350,7 +350,10 @@ namespace selsavio.ews
                                     m_results.insert(res);
                                     m_stat.AddToReportFile(param.folderPath, m_properties.Subject, sName, bMatches ? Localization.szActionRemoved : passed,
                                             sc.Reason, sc.QuarantineID);
-                                    AddAttInfoFile(param.item, res);
+                                    if (bMatches)
+                                    {
+                                        AddAttInfoFile(param.item, res);
+                                    }
                                 }
 
                                 if (!bMatches && ShouldAttachmentBeScanned(sName, ftrInfo))
