@@ -12,6 +12,7 @@ namespace selsavio.ews
     {
         private string m_Name;
         private FileStream m_stream;
+        private static int m_Count = 0;
 
         /// <summary>
         /// Path to the file.
@@ -42,6 +43,8 @@ namespace selsavio.ews
             sb.Append(Thread.CurrentThread.ManagedThreadId.ToString());
             sb.Append(".");
             sb.Append(Environment.TickCount.ToString());
+            sb.Append(".");
+            sb.Append(Interlocked.Increment(ref m_Count).ToString());
             m_Name = sb.ToString();
             stream(FileMode.Create);
         }

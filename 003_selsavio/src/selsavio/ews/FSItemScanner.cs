@@ -150,6 +150,7 @@ namespace selsavio.ews
                     ulong len = (ulong)m_Stream.Length;
                     Size = len.ToString();
                 }
+                m_Stream.Seek((long)pos, SeekOrigin.Begin);
                 readed = (UInt64)m_Stream.Read(buffer, 0, (int)size);
             }
             catch (Exception e)

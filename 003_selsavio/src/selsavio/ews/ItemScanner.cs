@@ -510,7 +510,7 @@ namespace selsavio.ews
                 // it will print an empty string and then we use default one = "Threat".
                 if (string.IsNullOrEmpty(sc.Threat))
                 {
-                    return rv;
+                    sc.Threat = "Threat";
                 }
 
                 bool bQuarantined = false;
