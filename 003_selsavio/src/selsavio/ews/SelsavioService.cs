@@ -487,12 +487,14 @@ namespace selsavio.ews
                     // host_name
                     using (IPolicy p = session.ReadPolicy(Settings.getOid("1.100.70.10")))
                     {
+                        if (p.AsString != null)
                         host_name = p.AsString;
                     }
 
                     // port
                     using (IPolicy p = session.ReadPolicy(Settings.getOid("1.100.70.20")))
                     {
+                        if (p.AsString != null)
                         port = p.AsString;
                     }
 
@@ -564,10 +566,10 @@ namespace selsavio.ews
         {
             ServicePointManager.ServerCertificateValidationCallback = new System.Net.Security.RemoteCertificateValidationCallback(validate_server_sertificate);
 
-            Startup(queue.StopEvent);
+            bool started = Startup(queue.StopEvent);
 
             // wait to connect to FSM server
-            int stopevent = WaitHandle.WaitAny(new WaitHandle[] { gFsmaSessionStatus, queue.StopEvent});
+            int stopevent = started ? WaitHandle.WaitAny(new WaitHandle[] { gFsmaSessionStatus, queue.StopEvent}) : -1;
 
             //do real stuff here if got FSMA session
             if (stopevent == 0)
