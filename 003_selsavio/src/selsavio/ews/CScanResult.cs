@@ -25,6 +25,8 @@ namespace selsavio.ews
                     return "Virus";
                 case ResultEntryType.ResultEntryTypeGrayware:
                     return "Grayware";
+                case ResultEntryType.ResultEntryTypeSuspicious:
+                    return "Suspicious";
                 default:
                     return "";
             }

@@ -504,6 +504,7 @@ public bool CreateReport( AgentFSMAProvider fsmaProvider,
                     catch (Exception ex)
                     {
                         FSTrace.Trace(FSTrace.SEVR_ERR, "NrbReport::SendReport error {0}\r\n{1}", ex.Message, ex.StackTrace);
+                        success = false;
                     }
                 }
                 else

@@ -548,7 +548,7 @@ namespace selsavio.ews
 			}
 			catch(Exception ex)
 			{
-				FSTrace.Trace(FSTrace.SEVR_INFO,
+				FSTrace.Trace(FSTrace.SEVR_ERR,
 					"Exception : {0}\r\n{1}",
 					ex.Message, ex.StackTrace);
 			}

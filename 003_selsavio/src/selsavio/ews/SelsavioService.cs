@@ -636,9 +636,10 @@ namespace selsavio.ews
                             }
                         }
                     }
-                    catch (Exception )
+                    catch (Exception x)
                     {
                         bResult = false;
+                        FSTrace.Trace(FSTrace.SEVR_ERR, "ProcessTaskRequest() Failed: {0}, {1}", x.Message, x.StackTrace);
                     }
                     queue.DequeueTaskRequest();
                     stopTime = DateTime.Now;

@@ -429,7 +429,7 @@ namespace JalviBex.AntiVirus.Utils
             {
                 return Environment.NewLine;
             }
-            text = text.Replace("\n", "\r\n");
+            text = text.Replace("\r\n", "\n").Replace("\n", "\r\n");
             string item;
 
             /* $ANTI-VIRUS-SERVER */
