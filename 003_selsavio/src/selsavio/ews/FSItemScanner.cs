@@ -150,6 +150,7 @@ namespace selsavio.ews
                     ulong len = (ulong)m_Stream.Length;
                     Size = len.ToString();
                 }
+                m_Stream.Seek((long)pos, SeekOrigin.Begin);
                 readed = (UInt64)m_Stream.Read(buffer, 0, (int)size);
             }
             catch (Exception e)
@@ -390,7 +391,7 @@ namespace selsavio.ews
                     catch (Exception e)
                     {
                         FSTrace.Trace(FSTrace.SEVR_ERR, "QuarantineAttachment() Failed : {0}", e.Message);
-                        m_quarantineId = 0;
+                        m_quarantineId = -1;
                         result = false;
                     }
                 }
