@@ -23,6 +23,7 @@ namespace ExchangeWebServices
 
         public FindItemResponseType FindItem(FindItemType request)
         {
+            RequireShape(request.ItemShape, "ItemShape");
             MailboxStore store = Store();
             FindItemResponseType response = new FindItemResponseType();
             response.ResponseMessages = Respond<BaseFolderIdType, FindItemResponseMessageType>(request.ParentFolderIds,
@@ -32,6 +33,7 @@ namespace ExchangeWebServices
 
         public GetItemResponseType GetItem(GetItemType request)
         {
+            RequireShape(request.ItemShape, "ItemShape");
             MailboxStore store = Store();
             GetItemResponseType response = new GetItemResponseType();
             response.ResponseMessages = Respond<BaseItemIdType, ItemInfoResponseMessageType>(request.ItemIds,
@@ -99,6 +101,13 @@ namespace ExchangeWebServices
             if (ExchangeImpersonation != null && ExchangeImpersonation.ConnectingSID != null)
                 mailbox = ExchangeImpersonation.ConnectingSID.PrimarySmtpAddress;
             return new MailboxStore(url.LocalPath, mailbox);
+        }
+
+        // Exchange refuses a request without its required response shape (schema validation)
+        static void RequireShape(object shape, string name)
+        {
+            if (shape == null)
+                throw new WebException("The request failed schema validation: " + name + " is required", WebExceptionStatus.ProtocolError);
         }
 
         // One response message per request element, as Exchange answers a batch

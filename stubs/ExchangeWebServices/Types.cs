@@ -232,9 +232,20 @@ namespace ExchangeWebServices
         public int Offset;
     }
 
+    public enum DefaultShapeNamesType
+    {
+        AllProperties
+    }
+
     public class FolderResponseShapeType
     {
+        public DefaultShapeNamesType BaseShape;
         public BasePathToElementType[] AdditionalProperties;
+    }
+
+    public class ItemResponseShapeType
+    {
+        public DefaultShapeNamesType BaseShape;
     }
 
     // Changes
@@ -297,6 +308,7 @@ namespace ExchangeWebServices
 
     public class FindItemType
     {
+        public ItemResponseShapeType ItemShape;
         public BasePagingType Item;
         public RestrictionType Restriction;
         public BaseFolderIdType[] ParentFolderIds;
@@ -304,6 +316,7 @@ namespace ExchangeWebServices
 
     public class GetItemType
     {
+        public ItemResponseShapeType ItemShape;
         public BaseItemIdType[] ItemIds;
     }
 

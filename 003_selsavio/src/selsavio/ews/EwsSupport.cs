@@ -60,6 +60,7 @@ namespace selsavio.ews
 
             FindFolderType request = new FindFolderType();
             request.FolderShape = new FolderResponseShapeType();
+            request.FolderShape.BaseShape = DefaultShapeNamesType.AllProperties;
             request.FolderShape.AdditionalProperties = new BasePathToElementType[] { GetTimestampPath() };
             request.Item = GetPageView(maxEntries, offset);
             request.ParentFolderIds = new BaseFolderIdType[] { folderId };
@@ -91,6 +92,8 @@ namespace selsavio.ews
             includesLastItemInRange = true;
 
             FindItemType request = new FindItemType();
+            request.ItemShape = new ItemResponseShapeType();
+            request.ItemShape.BaseShape = DefaultShapeNamesType.AllProperties;
             request.Item = GetPageView(maxEntries, offset);
             request.Restriction = restriction;
             request.ParentFolderIds = new BaseFolderIdType[] { folderId };
@@ -183,6 +186,8 @@ namespace selsavio.ews
         public static ItemType LoadItem(ExchangeServiceBinding service, ItemType item)
         {
             GetItemType request = new GetItemType();
+            request.ItemShape = new ItemResponseShapeType();
+            request.ItemShape.BaseShape = DefaultShapeNamesType.AllProperties;
             request.ItemIds = new BaseItemIdType[] { item.ItemId };
 
             ItemInfoResponseMessageType response = (ItemInfoResponseMessageType)CheckResponse("GetItem", service.GetItem(request));
