@@ -1,21 +1,28 @@
 extern alias av004;
 
 using System;
+using System.CodeDom.Compiler;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Text;
+using System.Threading;
 using System.Xml.Serialization;
 using Microsoft.Exchange.Data.ContentTypes.Tnef;
 using Microsoft.Exchange.Data.Transport;
 using Microsoft.Exchange.Data.Transport.Routing;
+using Microsoft.CSharp;
 using Microsoft.Win32;
 using MimeKit;
 using ScannerServer;
 using Xunit;
 using av004::JalviBex.AntiVirus.Exchange.Transport;
 using av004::JalviBex.AntiVirus.Utils;
+using JalviBex.Scip.Client;
 
 // The transport agent's surroundings: the scanner server stand-in on loopback, the Quarantine Manager stand-in
 // found through the registry value the agent reads, an SmtpServer accepting example.com, settings as the daemon
@@ -28,6 +35,8 @@ static class AgentEnv
     public static readonly string QmDir = Path.Combine(Path.GetTempPath(), "av004-qm-" + Guid.NewGuid().ToString("N"));
     public static readonly ContentScannerServer Scanner = new ContentScannerServer("127.0.0.1", 0);
     public static readonly SmtpServer Server = new SmtpServer();
+    public const string QmKey = @"HKEY_LOCAL_MACHINE\Software\Wow6432Node\Data Fellows\JalviBex\Quarantine Manager";
+    public static readonly FieldInfo QmInstance = typeof(QuarantineManager).GetField("m_quarantineManager", BindingFlags.NonPublic | BindingFlags.Static);
 
     static AgentEnv()
     {
@@ -35,7 +44,7 @@ static class AgentEnv
         Server.AcceptedDomains.Add(new AcceptedDomain("example.com", true));
         Directory.CreateDirectory(QmDir);
         File.Copy(Path.Combine(AgentDir, "fqmAssembly.dll"), Path.Combine(QmDir, "fqmAssembly.dll"));
-        Registry.SetValue(@"HKEY_LOCAL_MACHINE\Software\Wow6432Node\Data Fellows\JalviBex\Quarantine Manager", "InstallationDirectory", QmDir);
+        Registry.SetValue(QmKey, "InstallationDirectory", QmDir);
         Directory.CreateDirectory(Path.Combine(AgentDir, "temp"));
     }
 
@@ -124,9 +133,11 @@ public class TransportAgentFactoryTests
         File.WriteAllText(Path.Combine(AgentEnv.AgentDir, "temp", "wellerio.Set"), AgentEnv.Xml(AgentEnv.NewSettings()));
         TransportAgentFactory factory = new TransportAgentFactory();
         MailItem item = AgentEnv.Item(AgentEnv.Eml("start", "hello", "eicar.com", AgentEnv.Eicar));
+        Stopwatch wait = Stopwatch.StartNew();
         SubmittedMessageEventSource source = AgentEnv.Start(factory, item);
 
-        // no SYNETRAD daemon (COM) here: the message stops at the gate and passes unscanned
+        // no SYNETRAD daemon (COM) here: the message waits 5 minutes for it at the gate and passes unscanned
+        Assert.True(wait.Elapsed >= TimeSpan.FromSeconds(299), "waited " + wait.Elapsed);
         Assert.False(source.Deleted);
         Assert.Contains("eicar.com", AgentEnv.Names(AgentEnv.Result(item)));
         Assert.Empty(item.Properties);
@@ -142,6 +153,26 @@ public class TransportAgentFactoryTests
         Assert.False(BraveLixLibWrap.ScipInitialized);
         Assert.Null(Support.FTR);
         Assert.Null(SYNETRADaemon.g_stopEvent);
+    }
+
+    [Fact]
+    public void ClosedFactoryIsNotCleanedUpAgainWhenFinalized()
+    {
+        File.WriteAllText(Path.Combine(AgentEnv.AgentDir, "temp", "wellerio.Set"), AgentEnv.Xml(AgentEnv.NewSettings()));
+        Thread host = new Thread(() => new TransportAgentFactory().Close());
+        host.Start();
+        host.Join();
+        TransportAgentFactory factory = new TransportAgentFactory();
+        for (int i = 0; i < 100 && !BraveLixLibWrap.ScipInitialized; i++)
+            Thread.Sleep(100);
+        Assert.True(BraveLixLibWrap.ScipInitialized);
+
+        // the closed factory's finalizer must not clean up the running one's engine and state
+        GC.Collect();
+        GC.WaitForPendingFinalizers();
+        Assert.True(BraveLixLibWrap.ScipInitialized);
+        Assert.NotNull(SYNETRADaemon.g_stopEvent);
+        factory.Close();
     }
 }
 
@@ -201,6 +232,74 @@ public class TransportAgentTests : IClassFixture<TransportAgentFixture>
         Assert.Contains("reason: 200", info);
         Assert.Contains("reasonDetails: EICAR-Test-File", info);
         Assert.Contains("<bob@example.com>", info);
+    }
+
+    [Fact]
+    public void QuarantineManagerInstalledAfterTheAgentStartedIsUsed()
+    {
+        Settings s = AgentEnv.NewSettings();
+        s.InboundVirusScanActionOnInfection = Settings.InboundVirusScanActionOnInfection_Drop_the_Whole_Message;
+        s.InboundVirusScanQuarantineInfected = Settings.InboundVirusScanQuarantineInfected_Enabled;
+        AgentEnv.Apply(s);
+        string subject = "quarantine " + Guid.NewGuid().ToString("N");
+        try
+        {
+            AgentEnv.QmInstance.SetValue(null, null);
+            using (RegistryKey key = Registry.LocalMachine.OpenSubKey(@"Software\Wow6432Node\Data Fellows\JalviBex\Quarantine Manager", true))
+                key.DeleteValue("InstallationDirectory");
+            Assert.Equal(RalmeBexAction.Defer, AgentEnv.Scan(AgentEnv.Item(AgentEnv.Eml("no quarantine", "see attachment", "eicar.com", AgentEnv.Eicar)), FSMessageType.inboundMessage));
+
+            Registry.SetValue(AgentEnv.QmKey, "InstallationDirectory", AgentEnv.QmDir);
+            Assert.Equal(RalmeBexAction.Delete, AgentEnv.Scan(AgentEnv.Item(AgentEnv.Eml(subject, "see attachment", "eicar.com", AgentEnv.Eicar)), FSMessageType.inboundMessage));
+            Assert.Contains(Directory.GetFiles(Path.Combine(AgentEnv.QmDir, "Quarantine"), "info.txt", SearchOption.AllDirectories), f => File.ReadAllText(f).Contains(subject));
+        }
+        finally
+        {
+            Registry.SetValue(AgentEnv.QmKey, "InstallationDirectory", AgentEnv.QmDir);
+            AgentEnv.QmInstance.SetValue(null, null);
+        }
+    }
+
+    // a Quarantine Manager whose every call fails with RPC_S_SERVER_UNAVAILABLE, a connection-range COM error
+    const string QmDown = "namespace FqmAssembly {" +
+        " public struct FQM_QUARANTINE_MAIL_INFO { public string objectId, serverAddress, senderHostName, senderHostIp, sender, recipients, subject, reasonDetails, storagePath, metaData; public int reason, messageSize; }" +
+        " public struct FQM_QUARANTINE_ATTACHMENT_INFO { public string objectId, reasonDetails, storagePath, sender, recipients, subject, mailBoxName, parentFolder, metaData; public int reason, attachmentSize; }" +
+        " public class FQuarantineManagerClass {" +
+        "  public void QuarantineMail(FQM_QUARANTINE_MAIL_INFO info, out long quarantineId) { throw new System.Runtime.InteropServices.COMException(\"The RPC server is unavailable.\", unchecked((int)0x800706BA)); }" +
+        "  public void QuarantineAttachment(FQM_QUARANTINE_ATTACHMENT_INFO info, out long quarantineId) { throw new System.Runtime.InteropServices.COMException(\"The RPC server is unavailable.\", unchecked((int)0x800706BA)); } } }";
+
+    [Fact]
+    public void QuarantineManagerUnreachableTwiceIsAFailure()
+    {
+        string dir = Path.Combine(Path.GetTempPath(), "av004-qm-down-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(dir);
+        CompilerResults built = new CSharpCodeProvider().CompileAssemblyFromSource(new CompilerParameters { OutputAssembly = Path.Combine(dir, "fqmdown.dll") }, QmDown);
+        Assert.Empty(built.Errors);
+        File.Copy(built.PathToAssembly, Path.Combine(dir, "fqmAssembly.dll"));
+        Settings s = AgentEnv.NewSettings();
+        s.InboundVirusScanActionOnInfection = Settings.InboundVirusScanActionOnInfection_Drop_the_Whole_Message;
+        s.InboundVirusScanQuarantineInfected = Settings.InboundVirusScanQuarantineInfected_Enabled;
+        AgentEnv.Apply(s);
+        Registry.SetValue(AgentEnv.QmKey, "InstallationDirectory", dir);
+        try
+        {
+            AgentEnv.QmInstance.SetValue(null, null);
+            // the mail is kept (deferred), not deleted as if it were quarantined
+            Assert.Equal(RalmeBexAction.Defer, AgentEnv.Scan(AgentEnv.Item(AgentEnv.Eml("invoice", "see attachment", "eicar.com", AgentEnv.Eicar)), FSMessageType.inboundMessage));
+            Exception e = Assert.ThrowsAny<Exception>(() => QuarantineManager.QuarantineAttachment(1, "<alice@partner.org>", "<bob@example.com>", "invoice", 200, "EICAR-Test-File", 68, "", "Inbox", "bob@example.com", ""));
+            Assert.Equal(unchecked((int)0x800706BA), Assert.IsType<COMException>(e.GetBaseException()).ErrorCode);
+        }
+        finally
+        {
+            Registry.SetValue(AgentEnv.QmKey, "InstallationDirectory", AgentEnv.QmDir);
+            AgentEnv.QmInstance.SetValue(null, null);
+        }
+    }
+
+    [Fact]
+    public void UnknownFailureCodeIsNoSuccess()
+    {
+        Assert.Equal(FScipError.FSCIP_RC_UNKNOWN_ERROR, BraveLixCommon.FSCIPRC_FROM_HRESULT(unchecked((int)0x80004005)));
     }
 
     [Fact]

@@ -104,7 +104,7 @@ namespace JalviBex.AntiVirus.Utils
         case unchecked((int)0x80F0004D):              return FScipError.FSCIP_RC_UNKNOWN_ERROR; // E_FSCIP_RC_UNKNOWN_ERROR
       }
 
-      return FScipError.FSCIP_RC_OK;
+      return errorCode < 0 ? FScipError.FSCIP_RC_UNKNOWN_ERROR : FScipError.FSCIP_RC_OK;
     }
   }
 }

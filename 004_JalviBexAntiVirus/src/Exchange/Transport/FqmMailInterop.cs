@@ -51,7 +51,7 @@ namespace JalviBex.AntiVirus.Exchange.Transport
             if (strPathToFqmDirectory == null)
             {
                 FSTrace.Trace(FSTrace.SEVR_INFO, "Couldn't locate path to Fqm interop assembly");
-                return;
+                throw new InvalidOperationException("Couldn't locate path to Fqm interop assembly");
             }
 
             strPathToFqmDirectory = System.IO.Path.Combine(strPathToFqmDirectory, "fqmAssembly.dll");

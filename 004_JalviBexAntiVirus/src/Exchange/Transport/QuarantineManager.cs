@@ -72,7 +72,7 @@ namespace JalviBex.AntiVirus.Exchange.Transport
                         COMException comException = (COMException)baseException;
                         UInt32 err = (UInt32)comException.ErrorCode;
 
-                        if (err >= 0x800706A4 && err <= 0x800706F7)
+                        if (err >= 0x800706A4 && err <= 0x800706F7 && nCount == 0)
                             m_quarantineManager = new FqmMailInterop();
                         else
                             throw e;
@@ -138,7 +138,7 @@ namespace JalviBex.AntiVirus.Exchange.Transport
 
                         UInt32 err = (UInt32)comException.ErrorCode;
 
-                        if (err >= 0x800706A4 && err <= 0x800706F7)
+                        if (err >= 0x800706A4 && err <= 0x800706F7 && nCount == 0)
                             m_quarantineManager = new FqmMailInterop();
                         else
                             throw e;
@@ -177,7 +177,7 @@ namespace JalviBex.AntiVirus.Exchange.Transport
                         COMException comException = (COMException)baseException;
                         UInt32 err = (UInt32)comException.ErrorCode;
 
-                        if (err >= 0x800706A4 && err <= 0x800706F7)
+                        if (err >= 0x800706A4 && err <= 0x800706F7 && nCount == 0)
                             m_quarantineManager = new FqmMailInterop();
                         else
                             throw e;
@@ -214,7 +214,7 @@ namespace JalviBex.AntiVirus.Exchange.Transport
                         COMException comException = (COMException)baseException;
                         UInt32 err = (UInt32)comException.ErrorCode;
 
-                        if (err >= 0x800706A4 && err <= 0x800706F7)
+                        if (err >= 0x800706A4 && err <= 0x800706F7 && nCount == 0)
                             m_quarantineManager = new FqmMailInterop();
                         else
                             throw e;

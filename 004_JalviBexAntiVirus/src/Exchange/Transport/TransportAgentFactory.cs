@@ -59,6 +59,7 @@ namespace JalviBex.AntiVirus.Exchange.Transport
 
         _thread = null;
         _initevent.Reset();
+        GC.SuppressFinalize(this);
       }
     }
 
