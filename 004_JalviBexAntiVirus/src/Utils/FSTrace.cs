@@ -63,12 +63,12 @@ namespace JalviBex.AntiVirus.Utils {
 						if ( ( obj = key.GetValue( "DebugOutput", 0 ) ) != null ) 
 						{ 
 							Debug.WriteLine( szPref + "'DebugOutput' is defined, ='" + obj.ToString() + "' (" + obj.GetType().ToString() + ")" );
-							uiTrace = (uint)(Int32)obj;
+							uiTrace = (uint)Convert.ToInt64(obj);
 						}
 						if ( ( obj = key.GetValue( "DebugSeverity", (int)FSTrace.SEVR_ALL ) ) != null ) 
 						{ 
 							Debug.WriteLine( szPref + "'DebugSeverity' is defined, ='" + obj.ToString() + "' (" + obj.GetType().ToString() + ")" );
-							FSTrace.uiTraceSeverity = (uint)(Int32)obj;
+							FSTrace.uiTraceSeverity = (uint)Convert.ToInt64(obj);
 						}
 						if ( ( obj = key.GetValue( "DebugLogFile", "" ) ) != null ) 
 						{ 

@@ -117,7 +117,7 @@ namespace JalviBex.AntiVirus.Exchange.Transport
 				if(sb.Length > 0)
 					sb.Append("; ");
 				sb.Append(r.Address.ToString());
-				if(++rlimit >= 5)
+				if(++rlimit >= 5 && m_message.Recipients.Count > 5)
 				{
 					sb.Append("; ...");
 					break;
@@ -297,6 +297,7 @@ namespace JalviBex.AntiVirus.Exchange.Transport
 								s.Write(bodyBytes, 0, bodyBytes.Length);
 								s.Flush();
 							}
+							return true;
 						}
 					}
 
@@ -359,8 +360,10 @@ namespace JalviBex.AntiVirus.Exchange.Transport
 					Boolean bAddOld = true;
 					if(bAddOld)
 					{
+						Stream oldContent = m_message.Message.RootPart.GetContentReadStream();
 						MimePart old0 = new MimePart(m_message.Message.RootPart.ContentType, m_message.Message.RootPart.ContentTransferEncoding,
-							m_message.Message.RootPart.GetContentReadStream(), CachingMode.Copy);
+							oldContent, CachingMode.Copy);
+						oldContent.Close();
 						foreach(Header header in m_message.Message.RootPart.Headers)
 						{
 							if(attachIds.Contains(header.HeaderId))
@@ -517,7 +520,7 @@ namespace JalviBex.AntiVirus.Exchange.Transport
 
 			if(m_set.SpamFiltering)
 			{
-				UInt64 msgSizeKiB = (UInt64)(m_message.GetMimeReadStream().Length >> 10);
+				UInt64 msgSizeKiB = (UInt64)(m_message.MimeStreamLength >> 10);
 				if(msgSizeKiB < (UInt64)m_set.spamMaxMailSize)
 					bCheckForVOD = true;
 				else
@@ -2090,7 +2093,9 @@ namespace JalviBex.AntiVirus.Exchange.Transport
 
 				FSTrace.Trace(FSTrace.SEVR_INFO, "FileStream for '{0}' is created successfully.", strPathToSavedFile);
 
-				iSavedFileSize = copyStream(m_message.GetMimeReadStream(), FW); FW.Close(); FW = null;
+				using(Stream mimeStream = m_message.GetMimeReadStream())
+					iSavedFileSize = copyStream(mimeStream, FW);
+				FW.Close(); FW = null;
 
 				FSTrace.Trace(FSTrace.SEVR_INFO, "Mail ({0} bytes) is serialized to file '{1}' successfully.", iSavedFileSize, strPathToSavedFile);
 			}

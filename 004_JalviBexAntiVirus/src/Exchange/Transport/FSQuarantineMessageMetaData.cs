@@ -31,7 +31,7 @@ namespace JalviBex.AntiVirus.Exchange.Transport
             XmlElement childNode = null;
 
             childNode = xmlMessageMetaData.CreateElement("MessageReceivedDateTime");
-            childNode.SetAttribute("Value", messageMetaData.dtMessageReceived.ToString());
+            childNode.SetAttribute("Value", messageMetaData.dtMessageReceived.ToString("o"));
             xmlMessageMetaData.DocumentElement.AppendChild(childNode);
 
             childNode = xmlMessageMetaData.CreateElement("MessageDeliveryPriority");
@@ -94,7 +94,7 @@ namespace JalviBex.AntiVirus.Exchange.Transport
                 if (xmlMsgMetaData != null)
                 {
                     FSTrace.Trace(FSTrace.SEVR_INFO, "MessageReceivedDateTime: {0}", xmlMsgMetaData.Attributes["Value"].Value);
-                    messageMetaData.dtMessageReceived = DateTime.Parse(xmlMsgMetaData.Attributes["Value"].Value);
+                    messageMetaData.dtMessageReceived = DateTime.Parse(xmlMsgMetaData.Attributes["Value"].Value, null, System.Globalization.DateTimeStyles.RoundtripKind);
                 }
                 xmlMsgMetaData = xmlMessageMetaData.DocumentElement.SelectSingleNode(".//MessageDeliveryPriority");
                 if (xmlMsgMetaData != null)

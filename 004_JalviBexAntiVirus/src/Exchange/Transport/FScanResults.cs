@@ -374,7 +374,7 @@ namespace JalviBex.AntiVirus.Exchange.Transport
             
             if (res.Length > 0)
             {
-                if (res.ToString().Contains(threat))
+                if ((c_szSeparator + res.ToString() + c_szSeparator).Contains(c_szSeparator + threat + c_szSeparator))
                 {
                     return;
                 }

@@ -254,6 +254,7 @@ namespace JalviBex.AntiVirus.Exchange.Transport
                     {
                         ret = (String)o;
                     }
+                    _key.Close();
                 }
 
                 if( String.IsNullOrEmpty(ret) )

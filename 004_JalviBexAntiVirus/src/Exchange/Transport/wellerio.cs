@@ -371,7 +371,7 @@ namespace JalviBex.AntiVirus.Exchange.Transport
 					            szScipWorkingFolder);
 			            FSTrace.Trace(FSTrace.SEVR_INFO, "dfsm_Params() result : {0}", iret);
 			            iret = BraveLixLibWrap.dfsm_Servers(
-					            szCSAddress,
+					            !String.IsNullOrEmpty(szCSAddress)?szCSAddress:"127.0.0.1",
 					            iCSPort.ToString(), true);
 			            FSTrace.Trace(FSTrace.SEVR_INFO, "dfsm_Servers() result : {0}", iret);
 		            }
