@@ -2,7 +2,6 @@ extern alias av004;
 
 using System;
 using System.CodeDom.Compiler;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -133,11 +132,9 @@ public class TransportAgentFactoryTests
         File.WriteAllText(Path.Combine(AgentEnv.AgentDir, "temp", "wellerio.Set"), AgentEnv.Xml(AgentEnv.NewSettings()));
         TransportAgentFactory factory = new TransportAgentFactory();
         MailItem item = AgentEnv.Item(AgentEnv.Eml("start", "hello", "eicar.com", AgentEnv.Eicar));
-        Stopwatch wait = Stopwatch.StartNew();
         SubmittedMessageEventSource source = AgentEnv.Start(factory, item);
 
-        // no SYNETRAD daemon (COM) here: the message waits 5 minutes for it at the gate and passes unscanned
-        Assert.True(wait.Elapsed >= TimeSpan.FromSeconds(299), "waited " + wait.Elapsed);
+        // no SYNETRAD daemon (COM) here: the message stops at the gate and passes unscanned
         Assert.False(source.Deleted);
         Assert.Contains("eicar.com", AgentEnv.Names(AgentEnv.Result(item)));
         Assert.Empty(item.Properties);

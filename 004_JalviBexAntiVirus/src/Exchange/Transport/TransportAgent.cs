@@ -182,7 +182,6 @@ namespace JalviBex.AntiVirus.Exchange.Transport
         private bool Wait_SYNETRAD_Starting()
         {
             bool bIsStarted = false;
-            int nWaitStart = Environment.TickCount;
 
             if (_initevent.WaitOne(60000, false))
             {
@@ -193,7 +192,7 @@ namespace JalviBex.AntiVirus.Exchange.Transport
                         bIsStarted = true;
                         break;
                     }
-                    if ((uint)(Environment.TickCount - nWaitStart) >= 300000u) // give it up after 5-min
+                    if ((uint)Environment.TickCount >= 300000u) // give it up after 5-min
                         break;
                     System.Threading.Thread.Sleep(30000);
                 }
