@@ -212,13 +212,19 @@ public class TransportAgentTests : IClassFixture<TransportAgentFixture>
         Assert.Equal(new[] { "invoice.txt" }, AgentEnv.Names(AgentEnv.Result(item)));
     }
 
-    [Fact]
-    public void InfectedMessageIsQuarantinedThroughTheQuarantineManager()
+    // an infected inbound message is dropped and quarantined
+    static Settings QuarantiningSettings()
     {
         Settings s = AgentEnv.NewSettings();
         s.InboundVirusScanActionOnInfection = Settings.InboundVirusScanActionOnInfection_Drop_the_Whole_Message;
         s.InboundVirusScanQuarantineInfected = Settings.InboundVirusScanQuarantineInfected_Enabled;
-        AgentEnv.Apply(s);
+        return s;
+    }
+
+    [Fact]
+    public void InfectedMessageIsQuarantinedThroughTheQuarantineManager()
+    {
+        AgentEnv.Apply(QuarantiningSettings());
         string subject = "quarantine " + Guid.NewGuid().ToString("N");
         MailItem item = AgentEnv.Item(AgentEnv.Eml(subject, "see attachment", "eicar.com", AgentEnv.Eicar));
 
@@ -234,10 +240,7 @@ public class TransportAgentTests : IClassFixture<TransportAgentFixture>
     [Fact]
     public void QuarantineManagerInstalledAfterTheAgentStartedIsUsed()
     {
-        Settings s = AgentEnv.NewSettings();
-        s.InboundVirusScanActionOnInfection = Settings.InboundVirusScanActionOnInfection_Drop_the_Whole_Message;
-        s.InboundVirusScanQuarantineInfected = Settings.InboundVirusScanQuarantineInfected_Enabled;
-        AgentEnv.Apply(s);
+        AgentEnv.Apply(QuarantiningSettings());
         string subject = "quarantine " + Guid.NewGuid().ToString("N");
         try
         {
@@ -273,10 +276,7 @@ public class TransportAgentTests : IClassFixture<TransportAgentFixture>
         CompilerResults built = new CSharpCodeProvider().CompileAssemblyFromSource(new CompilerParameters { OutputAssembly = Path.Combine(dir, "fqmdown.dll") }, QmDown);
         Assert.Empty(built.Errors);
         File.Copy(built.PathToAssembly, Path.Combine(dir, "fqmAssembly.dll"));
-        Settings s = AgentEnv.NewSettings();
-        s.InboundVirusScanActionOnInfection = Settings.InboundVirusScanActionOnInfection_Drop_the_Whole_Message;
-        s.InboundVirusScanQuarantineInfected = Settings.InboundVirusScanQuarantineInfected_Enabled;
-        AgentEnv.Apply(s);
+        AgentEnv.Apply(QuarantiningSettings());
         Registry.SetValue(AgentEnv.QmKey, "InstallationDirectory", dir);
         try
         {
